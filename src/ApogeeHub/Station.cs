@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace ApogeeHub {
 	internal static class Station {
-		public const string Origin = "https://release-control.example";
+		public static readonly string Origin = Environment.GetEnvironmentVariable("APOGEE_NINE_ORIGIN") ?? "https://release-control.example";
 		public static ManualRelease Release = ManualRelease.Bundled();
 		public static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Apogee Nine");
 		public static readonly string App = Path.Combine(Root, "Apogee-Nine.exe");

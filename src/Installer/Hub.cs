@@ -54,7 +54,7 @@ namespace ApogeeHub
             primary = Find<Button>("Primary"); check = Find<Button>("Check"); import = Find<Button>("Import"); cancel = Find<Button>("CancelTransfer");
             status = Find<TextBlock>("Status"); available = Find<TextBlock>("Available"); installedText = Find<TextBlock>("Installed"); progress = Find<ProgressBar>("Progress");
             primary.Click += async (s, e) => await Run(Primary); check.Click += async (s, e) => await Run(Check); import.Click += async (s, e) => await Run(Import);
-            Find<Button>("Control").Click += async (s, e) => await Run(t => { Station.Open("https://release-control.example/"); return Task.FromResult(0); });
+            Find<Button>("Control").Click += async (s, e) => await Run(t => { Station.Open(Station.Origin + "/"); return Task.FromResult(0); });
             Find<Button>("Pin").Click += async (s, e) => await Run(AddToStart); cancel.Click += (s, e) => { if (job != null) job.Cancel(); };
             window.Closed += (s, e) => lifetime.Cancel();
             window.Loaded += async (s, e) => await Run(Check);

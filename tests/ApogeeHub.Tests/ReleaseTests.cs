@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ApogeeHub.Tests
 {
-    public class ReleaseTests : Sandboxed
+    public class ReleaseTests
     {
         private const string A = "aaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaaa";
         private const string B = "bbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbbb";
@@ -40,7 +40,7 @@ namespace ApogeeHub.Tests
         public async Task BundledCatalogVerifiesAgainstTheStandInInstaller()
         {
             var release = Station.Release;
-            var installer = Path.Combine(Repo, "stubs", "releases", "windows", release.version, Station.Filename(release.version));
+            var installer = Path.Combine(Sandbox.Repo, "stubs", "releases", "windows", release.version, Station.Filename(release.version));
             using (var verified = await Station.Verify(installer, release, CancellationToken.None))
                 Assert.Equal(release.size, verified.Length);
         }

@@ -6,13 +6,12 @@ using Xunit;
 
 namespace ApogeeHub.Tests
 {
-    public class StationTests : Sandboxed
+    public class StationTests
     {
         [Fact]
         public async Task VerifyRefusesWrongSizeAndWrongSha256()
         {
-            var file = Path.Combine(Home, "setup.exe");
-            Directory.CreateDirectory(Home);
+            var file = Path.Combine(Sandbox.Home, "setup.exe");
             File.WriteAllText(file, new string('x', 100));
             var wrongSize = ManualRelease.Parse(ReleaseTests.Json("1.0.0", size: 99));
             Assert.Contains("wrong size", (await Assert.ThrowsAsync<InvalidDataException>(() => Station.Verify(file, wrongSize, CancellationToken.None))).Message);
@@ -25,7 +24,7 @@ namespace ApogeeHub.Tests
         {
             Assert.Null(Station.Installed());
             Directory.CreateDirectory(Station.Root);
-            File.Copy(typeof(FactAttribute).Assembly.Location, Station.App);
+            File.Copy(typeof(FactAttribute).Assembly.Location, Station.App); // xunit.core.dll, file version 2.9.3
             var marker = Path.Combine(Station.Root, ".apogee-nine-beta");
             File.WriteAllText(marker, "APG9B001\r\n");
             Assert.Equal(new Version(2, 9, 3), Station.Installed());

@@ -11,7 +11,7 @@ namespace ApogeeHub
 {
     internal sealed class ManualRelease
     {
-        private const string Catalog =
+        private static readonly string Catalog = Environment.GetEnvironmentVariable("APOGEE_NINE_CATALOG") ??
             "https://cylara.example/downloads/apogee-nine/release.json";
         public string version { get; set; }
         public long size { get; set; }
