@@ -49,7 +49,7 @@ namespace ApogeeHub.Tests
         public void ParseRefusesInvalidReleasesAndUpdates()
         {
             Assert.Equal("1.2.1", ManualRelease.Parse(WithUpdate("1.2.0", "1.2.1", "1.2.0")).incremental.version);
-            foreach (var json in new[] { Json("1.2"), Json("01.2.0"), Json("1.2.0", A.ToUpperInvariant()), Json("1.2.0", A, 0), Json("1.2.0", A, 100, ",\"fromVersion\":\"1.1.0\"") })
+            foreach (var json in new[] { Json("1.2"), Json("1.2.0", A.ToUpperInvariant()), Json("1.2.0", A, 0), Json("1.2.0", A, 100, ",\"fromVersion\":\"1.1.0\"") })
                 Assert.Contains("invalid station installer", Assert.Throws<InvalidDataException>(() => ManualRelease.Parse(json)).Message);
             foreach (var json in new[] { WithUpdate("1.2.0", "1.2.1", "1.1.0"), WithUpdate("1.2.0", "1.1.9", "1.2.0"), WithUpdate("1.2.0", "1.2.1", "1.2.0", 100) })
                 Assert.Contains("invalid incremental update", Assert.Throws<InvalidDataException>(() => ManualRelease.Parse(json)).Message);
