@@ -15,7 +15,10 @@ namespace ApogeeHub
             "https://cylara.example/downloads/apogee-nine/release.json";
         public string version { get; set; }
         public long size { get; set; }
-        public string sha256 { get; set; }public string notes { get; set; }public string fromVersion { get; set; }public ManualRelease incremental { get; set; }
+        public string sha256 { get; set; }
+        public string notes { get; set; }
+        public string fromVersion { get; set; }
+        public ManualRelease incremental { get; set; }
         public Version ParsedVersion { get { return Version.Parse(version); } }
         public bool IsIncremental { get { return fromVersion != null; } }
         internal ManualRelease ForInstalled(Version installed)
