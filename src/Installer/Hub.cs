@@ -118,7 +118,7 @@ namespace ApogeeHub
             if (credential == null) { Station.Open(Station.Url(target.version)); status.Text = "Sign in and download the station in your browser, then choose Use downloaded installer."; return; }
             progress.Value = 0; progress.Visibility = cancel.Visibility = Visibility.Visible; status.Text = target.IsIncremental ? "Downloading the incremental update…" : "Downloading the private station installer…";
             using (var client = new ReleaseClient(credential))
-            { var progress = new Progress<int>(ProgressChanged); var path = await client.Download(target, progress, token); await Setup(path, target, token); }
+            { var path = await client.Download(target, new Progress<int>(ProgressChanged), token); await Setup(path, target, token); }
         }
 
         private async Task Import(CancellationToken token)
@@ -136,7 +136,7 @@ namespace ApogeeHub
                 status.Text = update ? "Updating Apogee Nine. Keep the station closed until setup finishes." : "Complete the station setup window."; cancel.Visibility = Visibility.Collapsed;
                 var startInfo = new ProcessStartInfo(path, update ? "/P /R /UPDATE /ARGS" : "") { UseShellExecute = true, WorkingDirectory = Path.GetDirectoryName(path) };
                 using (var process = Process.Start(startInfo))
-                { await Task.Run((Action)process.WaitForExit); if (process.ExitCode != 0) throw new IOException(release.IsIncremental ? "The incremental update could not finish. Check the setup message and try again with the station closed." : "Station setup did not finish. Close Apogee Nine, including its tray icon, and try again."); }
+                { await Task.Run(process.WaitForExit); if (process.ExitCode != 0) throw new IOException(release.IsIncremental ? "The incremental update could not finish. Check the setup message and try again with the station closed." : "Station setup did not finish. Close Apogee Nine, including its tray icon, and try again."); }
             }
             var after = Station.Installed();
             status.Text = after != null && after >= release.ParsedVersion ? "Apogee Nine " + after.ToString(3) + " is ready." : "Setup closed before installation finished.";
