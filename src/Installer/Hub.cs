@@ -144,11 +144,11 @@ namespace ApogeeHub
 
         private Task AddToStart(CancellationToken token)
         {
-            var roaming = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Apogee Nine Hub");
-            Directory.CreateDirectory(roaming); var installed = Path.Combine(roaming, "Apogee-Nine-Hub.exe");
-            if (!string.Equals(assembly.Location, installed, StringComparison.OrdinalIgnoreCase)) { string temporary = Path.Combine(roaming, Guid.NewGuid() + ".tmp"); try { File.Copy(assembly.Location, temporary); if (File.Exists(installed)) File.Replace(temporary, installed, null); else File.Move(temporary, installed); } finally { if (File.Exists(temporary)) File.Delete(temporary); } }
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "Apogee Nine Hub");
+            Directory.CreateDirectory(folder); var installed = Path.Combine(folder, "Apogee-Nine-Hub.exe");
+            if (!string.Equals(assembly.Location, installed, StringComparison.OrdinalIgnoreCase)) { string temporary = Path.Combine(folder, Guid.NewGuid() + ".tmp"); try { File.Copy(assembly.Location, temporary); if (File.Exists(installed)) File.Replace(temporary, installed, null); else File.Move(temporary, installed); } finally { if (File.Exists(temporary)) File.Delete(temporary); } }
             string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Apogee Nine Hub.lnk");
-            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)); var link = shell.CreateShortcut(shortcut); link.TargetPath = installed; link.WorkingDirectory = roaming; link.IconLocation = installed + ",0"; link.Save();
+            dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", true)); var link = shell.CreateShortcut(shortcut); link.TargetPath = installed; link.WorkingDirectory = folder; link.IconLocation = installed + ",0"; link.Save();
             status.Text = "Apogee Nine Hub is in your Start menu."; return Task.FromResult(0);
         }
 
